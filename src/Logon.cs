@@ -17,6 +17,8 @@ namespace CetsBoot
         private readonly Label News = new Label { Name = "News" };
         private readonly ProgressBar Progress = new ProgressBar { Name = "Progress" };
         private readonly Label Status = new Label { Name = "Status" };
+        /** The server's answer to the logon: Config and LoadList. */
+        internal Document LogonData;
 
         public Logon(string[] args)
         {
@@ -38,6 +40,25 @@ namespace CetsBoot
             Status.SetBounds(12, 270, 376, 20);
             Controls.AddRange(new Control[] { News, User, Password, LogOn, Progress, Status });
             AcceptButton = LogOn;
+            LogOn.Click += OnLogOn;
+        }
+
+        /**
+         * Signs in at the base URL. An Err answer shows its ErrorText and the window stays.
+         */
+        private void OnLogOn(object sender, EventArgs e)
+        {
+            HttpClient.SetCredentials(BaseUrl, User.Text, Password.Text);
+            Document request = new Document("Logon");
+            request["User"] = User.Text;
+            Document answer = request.DoIO(BaseUrl);
+            Element err = answer.GetElement("Err");
+            if (err != null)
+            {
+                Status.Text = err["ErrorText"];
+                return;
+            }
+            LogonData = answer;
         }
     }
 }
