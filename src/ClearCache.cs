@@ -85,12 +85,12 @@ namespace CetsBoot
             // The +10 skips the length of "cets_bin45". If the Url lacks it, IndexOf gives -1, the
             // start becomes 9, and the path is built from the tenth character on.
             string fullfile = filepath + this.Sub(filename, filename.IndexOf("cets_bin45")+10);
-            return fullfile.Replace("/", "\\");
+            return fullfile.Replace('/', Path.DirectorySeparatorChar);
         }
         private List<string> GetLoadedFileNameList(Element loadlist, string filepath)
         {
            // cetsboot.exe is always kept, even though the load list does not name it.
-           List<string> fileNameList = new List<string>(){filepath + "\\cetsboot.exe" };
+           List<string> fileNameList = new List<string>(){Path.Combine(filepath, "cetsboot.exe") };
             Element[] proglist = loadlist.GetElements("Program");
             foreach(Element node in proglist)
             {
