@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace CetsBoot
@@ -19,6 +21,13 @@ namespace CetsBoot
         private readonly Label Status = new Label { Name = "Status" };
         /** The server's answer to the logon: Config and LoadList. */
         internal Document LogonData;
+
+        static Logon()
+        {
+            // Mono's HttpWebRequest completes its requests on the current SynchronizationContext,
+            // and HttpClient waits for them on the UI thread, so no such context is installed.
+            WindowsFormsSynchronizationContext.AutoInstall = false;
+        }
 
         public Logon(string[] args)
         {
@@ -45,6 +54,8 @@ namespace CetsBoot
 
         /**
          * Signs in at the base URL. An Err answer shows its ErrorText and the window stays.
+         * Otherwise every file of the load list is brought into the cache, the files that the
+         * list no longer names are cleared, the first Program is started and the window closes.
          */
         private void OnLogOn(object sender, EventArgs e)
         {
@@ -59,6 +70,44 @@ namespace CetsBoot
                 return;
             }
             LogonData = answer;
+
+            Element loadList = LogonData.GetElement("LoadList");
+            string program = null;
+            foreach (Element entry in loadList.GetElements("Program").Concat(loadList.GetElements("Data")))
+            {
+                string url = entry.GetAttribute("Url");
+                string size = entry.GetAttribute("Size");
+                HttpClient.AddFileKey(url, entry.GetAttribute("Time"), size == "" ? -1 : long.Parse(size));
+                HttpClient http = new HttpClient(url);
+                http.OnProgress = OnProgress;
+                Status.Text = url;
+                int result = http.GetFile();
+                if (result < 0)
+                {
+                    Status.Text = url + ": " + result;
+                    return;
+                }
+                if (program == null && entry.Name == "Program")
+                    program = http.CacheFilePath;
+            }
+            new ClearCache(LogonData, BaseUrl);
+            Process.Start(program, string.Join(" ", Args));
+            Close();
+        }
+
+        /**
+         * Shows a download's progress; a length of -1 is unknown.
+         */
+        private void OnProgress(HttpClient http, int pos, int length)
+        {
+            if (length < 0)
+            {
+                Progress.Style = ProgressBarStyle.Marquee;
+                return;
+            }
+            Progress.Style = ProgressBarStyle.Continuous;
+            Progress.Maximum = length;
+            Progress.Value = pos;
         }
     }
 }
