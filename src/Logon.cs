@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace CetsBoot
@@ -50,6 +51,22 @@ namespace CetsBoot
             Controls.AddRange(new Control[] { News, User, Password, LogOn, Progress, Status });
             AcceptButton = LogOn;
             LogOn.Click += OnLogOn;
+
+            // The news is fetched off the UI thread once the window opens.
+            Messaging.LoginMessage += OnLoginMessage;
+            Disposed += (sender, e) => Messaging.LoginMessage -= OnLoginMessage;
+            Load += (sender, e) => ThreadPool.QueueUserWorkItem(state => Messaging.GetLatest());
+        }
+
+        /**
+         * Shows the latest login news on the UI thread.
+         */
+        private void OnLoginMessage(object sender, LoginMessage message)
+        {
+            BeginInvoke((MethodInvoker)delegate
+            {
+                News.Text = message.Title + " (" + message.Published.ToShortDateString() + ")" + Environment.NewLine + Environment.NewLine + message.Content;
+            });
         }
 
         /**

@@ -1,5 +1,5 @@
 #!/usr/bin/env python3
-"""Stand-in for CetsBoot's application server (Python standard library only).
+"""Stand-in for CetsBoot's application server and its news feed (Python standard library only).
 
 http://127.0.0.1:8080 (or the port given as the first argument) serves the folder stubs/site.
 Every request needs HTTP Basic credentials that match a "user:password" line of stubs/users,
@@ -10,11 +10,16 @@ otherwise 401.
   Url, Time and Size). Any other request document gets a Response/Err.
 - GET: the file with Content-Length and Last-Modified; 304 when If-Modified-Since is not older
   than the file; 404 when there is no such file.
+https://127.0.0.1:443, reached as loginnews.example with the certificate that stubs/start makes in
+stubs/certs, serves /feeds/posts/default: the Atom feed of stubs/news.xml, newest post first, from
+start-index (counted from 1) for max-results posts.
 """
 import base64
 import gzip
 import os
+import ssl
 import sys
+import threading
 import urllib.parse
 import xml.etree.ElementTree as ET
 from datetime import datetime, timezone
@@ -23,6 +28,8 @@ from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 SITE = os.path.join(HERE, "site")
+ATOM = "http://www.w3.org/2005/Atom"
+ET.register_namespace("", ATOM)
 
 
 def error(text):
@@ -48,10 +55,7 @@ def load_list(folder, url):
     return loadlist
 
 
-class AppHandler(BaseHTTPRequestHandler):
-    def local_path(self):
-        return os.path.join(SITE, urllib.parse.unquote(urllib.parse.urlsplit(self.path).path).lstrip("/"))
-
+class Handler(BaseHTTPRequestHandler):
     def send(self, status, body=b"", headers=()):
         self.send_response(status)
         for name, value in headers:
@@ -59,6 +63,28 @@ class AppHandler(BaseHTTPRequestHandler):
         self.send_header("Content-Length", str(len(body)))
         self.end_headers()
         self.wfile.write(body)
+
+
+class NewsHandler(Handler):
+    def do_GET(self):
+        url = urllib.parse.urlsplit(self.path)
+        if url.path != "/feeds/posts/default":
+            return self.send(404)
+        query = urllib.parse.parse_qs(url.query)
+        start = int(query.get("start-index", ["1"])[0]) - 1
+        count = int(query.get("max-results", ["25"])[0])
+        feed = ET.parse(os.path.join(HERE, "news.xml")).getroot()
+        entries = feed.findall("{%s}entry" % ATOM)
+        for entry in entries:
+            feed.remove(entry)
+        entries.sort(key=lambda entry: entry.findtext("{%s}published" % ATOM), reverse=True)
+        feed.extend(entries[start:start + count])
+        self.send(200, ET.tostring(feed, encoding="utf-8", xml_declaration=True), [("Content-Type", "application/atom+xml")])
+
+
+class AppHandler(Handler):
+    def local_path(self):
+        return os.path.join(SITE, urllib.parse.unquote(urllib.parse.urlsplit(self.path).path).lstrip("/"))
 
     def authorized(self):
         auth = self.headers.get("Authorization", "")
@@ -114,4 +140,9 @@ class AppHandler(BaseHTTPRequestHandler):
 
 if __name__ == "__main__":
     port = int(sys.argv[1]) if len(sys.argv) > 1 else 8080
+    news = ThreadingHTTPServer(("127.0.0.1", 443), NewsHandler)
+    context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+    context.load_cert_chain(os.path.join(HERE, "certs", "loginnews.pem"), os.path.join(HERE, "certs", "loginnews.key"))
+    news.socket = context.wrap_socket(news.socket, server_side=True)
+    threading.Thread(target=news.serve_forever, daemon=True).start()
     ThreadingHTTPServer(("127.0.0.1", port), AppHandler).serve_forever()
