@@ -42,21 +42,21 @@ namespace CetsBoot
         {
             // Late-bound through IDispatch via reflection, so a wrong member name fails only at
             // run time.
-            return obj.GetType().InvokeMember(name, BindingFlags.Instance | BindingFlags.GetProperty, null, obj, null);
+            return obj.GetType().InvokeMember(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.GetProperty, null, obj, null);
         }
         /**
          * Sets a COM property
          */
         public static object Set(object obj, string name, object val)
         {
-            return obj.GetType().InvokeMember(name, BindingFlags.Instance | BindingFlags.SetProperty, null, obj, new object[] { val });
+            return obj.GetType().InvokeMember(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.SetProperty, null, obj, new object[] { val });
         }
         /**
          * Invokes a method on a COM interface
          */
         public static object Call(object obj, string name, params object[] args)
         {
-            return obj.GetType().InvokeMember(name, BindingFlags.Instance | BindingFlags.InvokeMethod, null, obj, args);
+            return obj.GetType().InvokeMember(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.InvokeMethod, null, obj, args);
         }
     }
 }
