@@ -113,7 +113,10 @@ namespace CetsBoot
                     from2 = new GZipStream(to, CompressionMode.Decompress);
                 }
                 else
+                {
+                    to.Position = 0;
                     from2 = to;
+                }
                 while (true)
                 {
                     int n = from2.ReadByte();
