@@ -19,10 +19,10 @@ namespace CetsBoot.Tests
         {
             string stray = Path.Combine(AppCache, "stray.txt");
             string started = Path.Combine(Path.GetTempPath(), "cets-started.txt");
+            string run = Guid.NewGuid().ToString("N");
             Directory.CreateDirectory(AppCache);
             File.WriteAllText(stray, "no longer listed");
-            File.Delete(started);
-            using (Logon logon = new Logon(new[] { LogonTest.BaseUrl }))
+            using (Logon logon = new Logon(new[] { LogonTest.BaseUrl, run }))
             {
                 logon.Show();
                 LogonTest.SignIn(logon, "demo", "secret");
@@ -30,9 +30,10 @@ namespace CetsBoot.Tests
             }
             Assert.True(File.Exists(Path.Combine(AppCache, "readme.txt")));
             Assert.False(File.Exists(stray));
-            for (int i = 0; i < 100 && !File.Exists(started); i++)
+            string start = Path.Combine(AppCache, "cets.exe") + " " + LogonTest.BaseUrl + " " + run;
+            for (int i = 0; i < 100 && !(File.Exists(started) && File.ReadAllText(started).Contains(start)); i++)
                 Thread.Sleep(100);
-            Assert.Equal(Path.Combine(AppCache, "cets.exe") + " " + LogonTest.BaseUrl, File.ReadAllText(started).Trim());
+            Assert.Contains(start, File.ReadAllLines(started));
         }
 
         [Fact]
