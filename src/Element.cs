@@ -110,7 +110,7 @@ namespace CetsBoot
             {
                 return GetRaw(tag);
             }
-            // Setting "" or null removes the first matching child. Otherwise missing path steps
+            // Setting "" or null removes the first matching node from its parent. Otherwise missing path steps
             // are created one per '/' segment, so the tag must be a plain child path, not a
             // general XPath.
             set
@@ -120,7 +120,7 @@ namespace CetsBoot
                 if (s == "")
                 {
                     if (n != null)
-                        Xml.RemoveChild(n);
+                        n.ParentNode.RemoveChild(n);
                     return;
                 }
                 if (n != null)
@@ -234,7 +234,7 @@ namespace CetsBoot
             XmlNode n = Xml.SelectNodes(tag)[ix];
             if (n == null)
                 return false;
-            Xml.RemoveChild(n);
+            n.ParentNode.RemoveChild(n);
             return true;
         }
         /**
@@ -268,8 +268,8 @@ namespace CetsBoot
             XmlNode p = Xml.ParentNode;
             if (p != null)
             {
-                p.RemoveChild(Xml);
-                p.AppendChild(Xml = f);
+                p.ReplaceChild(f, Xml);
+                Xml = f;
             }
             return new Element(f);
         }
@@ -326,22 +326,21 @@ namespace CetsBoot
             return Xml.OuterXml;
         }
         /// <summary>
-        /// Replaces this element's attributes with the root's. XmlAttributeCollection.Append moves
-        /// each attribute from its old owner.
+        /// Replaces this element's attributes with copies of the root's, so the root keeps its own.
         /// </summary>
         public void CopyDocumentAttributes()
         {
             var xD = OwnerDoc.DocumentElement.Attributes;
             if (xD == null)
                 return;
-            Xml.RemoveAllAttributes();
             #region Copy items
 
             XmlAttribute[] at = new XmlAttribute[xD.Count];
             xD.CopyTo(at, 0);
+            Xml.RemoveAllAttributes();
             foreach (XmlAttribute a in at)
             {
-                Xml.Attributes.Append(a);
+                Xml.Attributes.Append((XmlAttribute)a.Clone());
             }
 
             #endregion

@@ -12,8 +12,24 @@ namespace CetsBoot.Tests
             Assert.Equal("<Root><A><B>x</B></A></Root>", doc.ToString());
             doc["A/B"] = "y";
             Assert.Equal("y", doc["A/B"]);
+            doc["A/B"] = "";
+            doc["A/C"] = "z";
+            Assert.True(doc.RemoveChild("A/C", 0));
+            Assert.Equal("<Root><A></A></Root>", doc.ToString());
             doc["A"] = "";
             Assert.Null(doc.GetElement("A"));
+        }
+
+        [Fact]
+        public void RenameKeepsThePlaceAndCopyDocumentAttributesLeavesTheRootItsOwn()
+        {
+            Document doc = new Document("Root");
+            doc.SetAttribute("version", "2");
+            Element a = doc.AddElement("A");
+            doc.AddElement("B");
+            a.Rename("C").CopyDocumentAttributes();
+            doc.GetElement("/Root").CopyDocumentAttributes();
+            Assert.Equal("<Root version=\"2\"><C version=\"2\" /><B /></Root>", doc.ToString());
         }
 
         [Fact]
