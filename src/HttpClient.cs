@@ -444,10 +444,9 @@ public class HttpClient {
 
 		// we sometimes observe bogus timestamps that have a different number of seconds
 		private bool CompareRelaxed(DateTime t) {
-			// Only the seconds may differ by up to one, so 10:15:59 and 10:16:00 count as
-			// different even though they are one second apart.
-			int seconds = Time.Second - t.Second;
-			return -1 <= seconds && seconds <= 1 && Time.Minute == t.Minute && Time.Hour == t.Hour && Time.Day == t.Day && Time.Month == t.Month && Time.Year == t.Year;
+			// The whole seconds may differ by up to one, also across a minute, hour or day.
+			long seconds = Time.Ticks / TimeSpan.TicksPerSecond - t.Ticks / TimeSpan.TicksPerSecond;
+			return -1 <= seconds && seconds <= 1;
 		}
 	}
 
