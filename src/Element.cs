@@ -110,9 +110,9 @@ namespace CetsBoot
             {
                 return GetRaw(tag);
             }
-            // Setting "" or null removes the first matching node from its parent. Otherwise missing path steps
-            // are created one per '/' segment, so the tag must be a plain child path, not a
-            // general XPath.
+            // Setting "" or null removes the first matching node from its parent. Otherwise
+            // missing path steps are created one per '/' segment, so the tag must be a plain
+            // child path, not a general XPath.
             set
             {
                 XmlNode n = Xml.SelectSingleNode(tag);
