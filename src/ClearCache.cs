@@ -22,11 +22,11 @@ namespace CetsBoot
                     return;
 
                 string cachepath = HttpClient.GlobalCachePath??HttpClient.CachePath;
-                Uri obj = new Uri(baseurl);
-                string hostpath = Path.Combine(cachepath, obj.Host);
+                Uri uri = new Uri(baseurl);
+                string hostpath = Path.Combine(cachepath, uri.Host);
                 // Collapses runs of slashes and trims the ends, so "/app//x/" becomes "app/x" and
                 // Path.Combine treats it as relative rather than rooted.
-                var fulldir = Pacman(obj.AbsolutePath, '/');
+                var fulldir = CollapseRuns(uri.AbsolutePath, '/');
                 hostpath = Path.Combine(hostpath, fulldir);
                 // The whole path is lowercased because both file lists are compared as lowercase
                 // strings with ordinal equality.
@@ -182,19 +182,19 @@ namespace CetsBoot
         /// Drops the second of any two equal adjacent c characters, then trims c from both ends.
         /// "//a///b/" becomes "a/b".
         /// </summary>
-        private string Pacman(string code, char c)
+        private string CollapseRuns(string text, char c)
         {
-            int num = code.Length;
+            int num = text.Length;
             StringBuilder stringBuilder = new StringBuilder(num);
             if (num > 0)
             {
-                stringBuilder.Append(code[0]);
+                stringBuilder.Append(text[0]);
             }
             for (int i = 1; i < num; i++)
             {
-                if (code[i - 1] != c || code[i] != c)
+                if (text[i - 1] != c || text[i] != c)
                 {
-                    stringBuilder.Append(code[i]);
+                    stringBuilder.Append(text[i]);
                 }
             }
             return stringBuilder.ToString().Trim(c);

@@ -330,13 +330,13 @@ namespace CetsBoot
         /// </summary>
         public void CopyDocumentAttributes()
         {
-            var xD = OwnerDoc.DocumentElement.Attributes;
-            if (xD == null)
+            var rootAttributes = OwnerDoc.DocumentElement.Attributes;
+            if (rootAttributes == null)
                 return;
             #region Copy items
 
-            XmlAttribute[] at = new XmlAttribute[xD.Count];
-            xD.CopyTo(at, 0);
+            XmlAttribute[] at = new XmlAttribute[rootAttributes.Count];
+            rootAttributes.CopyTo(at, 0);
             Xml.RemoveAllAttributes();
             foreach (XmlAttribute a in at)
             {
