@@ -7,7 +7,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Collections;
 using System.Net.Security;
 using System.Windows.Forms;
-using System.Threading;
 using System.Globalization;
 
 namespace CetsBoot {

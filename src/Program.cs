@@ -1,7 +1,4 @@
-using System.IO.Compression;
-using System.Web;
 using System.Windows.Forms;
-using System.Xml.Serialization;
 
 namespace CetsBoot
 {
